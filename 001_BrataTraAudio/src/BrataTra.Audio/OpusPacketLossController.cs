@@ -1,0 +1,7 @@
+namespace BrataTra.Audio;
+
+[Flags]
+public enum AudioPacketFlags : byte {
+    None = 0,
+    TalkspurtStart = 1 << 0,
+}

@@ -1,0 +1,5 @@
+namespace BrataTra.Audio;
+
+public interface IMonotonicAudioClock {
+    long Now48k { get; }
+}
