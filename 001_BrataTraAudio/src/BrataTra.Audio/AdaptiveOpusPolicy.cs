@@ -115,7 +115,7 @@ public static class OpusVoiceProfiles
         encoder.Complexity = 10;
         encoder.UseVBR = true;
         encoder.UseConstrainedVBR = false;
-        encoder.SignalType = Concentus.Enums.OpusSignal.Voice;
+        encoder.SignalType = Concentus.Enums.OpusSignal.OPUS_SIGNAL_VOICE;
         encoder.Bitrate = settings.Bitrate;
         encoder.UseInbandFEC = settings.InbandFec;
         encoder.PacketLossPercent = settings.ExpectedLossPercent;

@@ -286,11 +286,11 @@ public sealed class PeerJitterBuffer : IAdaptivePlayoutSource, ISampleProvider, 
                 ControlledResyncs: _controlledResyncs,
                 DecodeErrors: _decodeErrors,
                 BufferedPackets: _bufferedPackets,
-                CurrentTargetFrames: _targetFrames,
+                TargetFrames: _targetFrames,
                 OutputLeadFrames: _outputLeadFrames,
-                LastPlayedSequence: _hasHighestSequence ? unchecked((uint)_highestSequence) : 0,
-                JitterMilliseconds: (_jitterQ16 / 65536.0) * 1000.0 / _options.SampleRate,
-                BufferedMilliseconds: BufferedFramesLocked() * _options.FrameSamples * 1000.0 / _options.SampleRate,
+                HighestSequence: _hasHighestSequence ? unchecked((uint)_highestSequence) : 0,
+                JitterMs: (_jitterQ16 / 65536.0) * 1000.0 / _options.SampleRate,
+                BufferedMs: BufferedFramesLocked() * _options.FrameSamples * 1000.0 / _options.SampleRate,
                 LastFrameRms: _lastFrameRms);
         }
     }
@@ -371,7 +371,7 @@ public sealed class PeerJitterBuffer : IAdaptivePlayoutSource, ISampleProvider, 
                     ? ReadOnlySpan<byte>.Empty
                     : _encodedScratch.AsSpan(0, action.PacketLength);
                 produced = _decoder.Decode(encoded, _pcmFrame, _options.FrameSamples,
-                    inBandForwardErrorCorrection: action.Kind == RenderActionKind.Fec);
+                    decodeFec: action.Kind == RenderActionKind.Fec);
             }
 
             if (produced < 0 || produced > _options.FrameSamples)

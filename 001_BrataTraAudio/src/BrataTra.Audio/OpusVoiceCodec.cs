@@ -6,12 +6,6 @@ using System.Numerics;
 
 namespace BrataTra.Audio;
 
-public enum VoiceOpusProfile : byte {
-    Clean,
-    Balanced,
-    Resilient,
-}
-
 public interface IOpusFrameDecoder : IDisposable {
     int Decode(ReadOnlySpan<byte> packet, Span<float> pcm, int frameSamples, bool decodeFec);
     void ResetState();
