@@ -1,7 +1,7 @@
 namespace BrataTra.Shared;
 
 /// <summary>Negotiated path for real-time audio.</summary>
-public enum AudioRoute { Quic = 0, WebRtc = 1 }
+public enum AudioRoute { Quic = 0, WebRtc = 1, Tcp = 2, Udp = 3 }
 
 /// <summary>Per-datagram flags.</summary>
 [Flags]
@@ -24,6 +24,8 @@ public readonly record struct AudioPacket(
     AudioPacketFlags Flags,
     byte[] Opus)
 {
+    public const ushort DefaultOpusFrameSamples48k = 960;
+
     public AudioPacket(int senderId, uint sequence, uint timestamp48k, AudioPacketFlags flags, byte[] opus)
         : this(senderId, sequence, timestamp48k, 960, flags, opus)
     {
