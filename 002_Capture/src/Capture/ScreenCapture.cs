@@ -79,7 +79,7 @@ public static class Win32
 
     public static RECT GetExtendedBounds(IntPtr hwnd)
     {
-        if (DwmGetWindowAttribute(hwnd, DWMWA_EXTENDED_FRAME_BOUNDS, out var rc, Marshal.SizeOf<RECT>()) != 0)
+        if (DwmGetWindowAttribute(hwnd, DWMWA_EXTENDED_FRAME_BOUNDS, out RECT rc, Marshal.SizeOf<RECT>()) != 0)
             GetWindowRect(hwnd, out rc);
         return rc;
     }
@@ -95,3 +95,40 @@ public struct BITMAPINFOHEADER
 
 [StructLayout(LayoutKind.Sequential)]
 public struct BLENDFUNCTION { public byte BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; }
+
+[StructLayout(LayoutKind.Sequential)]
+public struct POINT { public int X, Y; }
+
+[StructLayout(LayoutKind.Sequential)]
+public struct SIZE { public int cx, cy; }
+
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+public struct MONITORINFOEX
+{
+    public int cbSize;
+    public RECT rcMonitor, rcWork;
+    public uint dwFlags;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string szDevice;
+}
+
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+public struct WNDCLASSEX
+{
+    public int cbSize;
+    public uint style;
+    public IntPtr lpfnWndProc;
+    public int cbClsExtra, cbWndExtra;
+    public IntPtr hInstance, hIcon, hCursor, hbrBackground;
+    public string? lpszMenuName, lpszClassName;
+    public IntPtr hIconSm;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+public struct MSG
+{
+    public IntPtr hwnd;
+    public uint message;
+    public IntPtr wParam, lParam;
+    public uint time;
+    public POINT pt;
+}

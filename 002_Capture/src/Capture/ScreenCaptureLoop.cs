@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
+using BrataTra.Shared;
 using SkiaSharp;
 
 namespace BrataTra.Capture;
@@ -140,7 +141,7 @@ public sealed class ScreenCaptureLoop : IDisposable
                 {
                     var jpeg = EncodeJpeg(f, _quality);
                     AdaptQuality(jpeg.Length);
-                    _onFrame(f.Width, f.Height, frameId, (byte)StreamFrameKind.JpegKey, 0, jpeg);
+                    _onFrame(f.Width, f.Height, frameId, VideoCodec.Jpeg, 0, jpeg);
                 }
                 if (down != null) Return(down);
             }
@@ -169,7 +170,7 @@ public sealed class ScreenCaptureLoop : IDisposable
         AdaptBitrate();
         byte[]? payload = _encoder.Encode(frame.Buffer, frame.Width, frame.Height, out bool keyframe);
         if (payload != null && payload.Length > 0)
-            _onFrame(w, h, frameId, (byte)StreamFrameKind.H264, (byte)(keyframe ? 1 : 0), payload);
+            _onFrame(w, h, frameId, VideoCodec.H264, (byte)(keyframe ? 1 : 0), payload);
         return true;
     }
 

@@ -162,8 +162,8 @@ public sealed class H264Encoder : IDisposable
         }
         catch { _codecApi = null; }
 
-        _mft.ProcessMessage(Vortice.MediaFoundation.TMessageType.NotifyBeginStreaming, UIntPtr.Zero);
-        _mft.ProcessMessage(Vortice.MediaFoundation.TMessageType.NotifyStartOfStream, UIntPtr.Zero);
+        _mft.ProcessMessage(Vortice.MediaFoundation.TMessageType.MessageNotifyBeginStreaming, UIntPtr.Zero);
+        _mft.ProcessMessage(Vortice.MediaFoundation.TMessageType.MessageNotifyStartOfStream, UIntPtr.Zero);
     }
 
     /// <summary>Вставит ключевой кадр на следующем цикле энкодера.</summary>
@@ -269,4 +269,17 @@ public sealed class H264Encoder : IDisposable
             try { _mft.Dispose(); } catch { }
         }
     }
+}
+
+/// <summary>ICodecAPI up to SetValue, in its method order; the signatures are our own.</summary>
+[ComImport, Guid("901db4c7-31ce-41a2-85dc-8fa0bf41b8da"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface ICodecAPI
+{
+    [PreserveSig] int IsSupported(ref Guid api);
+    [PreserveSig] int IsModifiable(ref Guid api);
+    [PreserveSig] int GetParameterRange(ref Guid api, out object valueMin, out object valueMax, out object steppingDelta);
+    [PreserveSig] int GetParameterValues(ref Guid api, out IntPtr values, out uint valuesCount);
+    [PreserveSig] int GetDefaultValue(ref Guid api, out object value);
+    [PreserveSig] int GetValue(ref Guid api, out object value);
+    [PreserveSig] int SetValue(ref Guid api, ref object value);
 }

@@ -18,7 +18,7 @@ public static class ScreenSources
     {
         var list = new List<CaptureSource>();
 
-        Win32.EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, (mon, _, _, _) =>
+        Win32.EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, (IntPtr mon, IntPtr _, ref RECT _, IntPtr _) =>
         {
             var mi = new MONITORINFOEX { cbSize = System.Runtime.InteropServices.Marshal.SizeOf<MONITORINFOEX>() };
             if (Win32.GetMonitorInfoW(mon, ref mi))

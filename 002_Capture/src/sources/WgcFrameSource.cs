@@ -181,3 +181,16 @@ public sealed class WgcFrameSource : IFrameSource
         }
     }
 }
+
+[ComImport, System.Runtime.InteropServices.Guid("3628E81B-3CAC-4C60-B7F4-23CE0E0C3356"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+interface IGraphicsCaptureItemInterop
+{
+    IntPtr CreateForWindow([In] IntPtr window, [In] ref Guid iid);
+    IntPtr CreateForMonitor([In] IntPtr monitor, [In] ref Guid iid);
+}
+
+[ComImport, System.Runtime.InteropServices.Guid("A9B3D012-3DF2-4EE3-B8D1-8695F457D3C1"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+interface IDirect3DDxgiInterfaceAccess
+{
+    IntPtr GetInterface([In] ref Guid iid);
+}
