@@ -14,6 +14,7 @@ public sealed class ScreenCaptureLoop : IDisposable
     private const long BandwidthBytesPerSec = 8_500_000; // ≈68 Mbps
     private readonly CancellationTokenSource _cts = new();
     private readonly IFrameSource _frameSource;
+    private readonly Task _captureTask;
     private readonly int _fps;
     private readonly int _maxHeight;
     private readonly Func<bool> _readyForNext;
@@ -61,7 +62,7 @@ public sealed class ScreenCaptureLoop : IDisposable
         catch { fs?.Dispose(); fs = new GdiFrameSource(source); UsingGpuCapture = false; }
         _frameSource = fs;
 
-        _ = Task.Run(() => CaptureLoopAsync(_cts.Token)); // pacer drives capture
+        _captureTask = Task.Run(() => CaptureLoopAsync(_cts.Token)); // pacer drives capture
         for (int w = 0; w < _encodeWorkers; w++)
             _ = Task.Run(() => EncodeLoopAsync(_cts.Token));
     }
@@ -239,7 +240,7 @@ public sealed class ScreenCaptureLoop : IDisposable
     public void Dispose()
     {
         _cts.Cancel();
-        _frameSource.Dispose();
+        _captureTask.ContinueWith(_ => _frameSource.Dispose()); // not while a capture is still using it
         _ = Task.Run(async () => { await Task.Delay(200); _encoder?.Dispose(); _encoder = null; });
     }
 }
