@@ -112,9 +112,10 @@ var screen = OperatingSystem.IsWindows()
     ? ScreenSources.GetScreens()[0]
     : new CaptureSource(false, "Xvfb screen", IntPtr.Zero, IntPtr.Zero, new RECT { Right = 1280, Bottom = 1024 });
 a.SendShareStarted(screen.Name);
-using (new ScreenCaptureLoop(screen, 10, 720, () => a.CanSendVideo,
+using (var sharing = new ScreenCaptureLoop(screen, 10, 720, () => a.CanSendVideo,
     (width, height, frameId, codec, flags, data) => a.SendVideoFrame(width, height, frameId, data, codec, flags)))
 {
+    a.VideoKeyframeRequested += sharing.ForceKeyframe;
     await Task.WhenAll(SpeakAsync(), PlayAsync());
 }
 a.SendShareStopped();
