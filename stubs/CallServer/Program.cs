@@ -1,5 +1,5 @@
 // Stand-in call server (see CallServer.cs): dotnet run --project stubs/CallServer -- PORT [ADDRESS]
-// It listens on TCP and UDP PORT of ADDRESS (loopback unless told otherwise) until Enter or Ctrl+C.
+// It listens on TCP and UDP PORT of ADDRESS (loopback unless told otherwise) until Ctrl+C.
 using System.Net;
 using BrataTra.CallServer;
 
@@ -9,5 +9,4 @@ await using var server = new CallServer(address, port);
 Console.WriteLine($"Stand-in call server listening on {server.Endpoint} (TCP and UDP).");
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-_ = Task.Run(() => { if (Console.ReadLine() != null) stop.TrySetResult(); });
 await stop.Task;

@@ -24,15 +24,12 @@ public enum NoiseSuppressionLevel
 
 public enum GainControlMode
 {
-    AdaptiveAnalog,
     AdaptiveDigital,
-    FixedDigital,
 }
 
 public enum DownmixMethod
 {
     AverageChannels,
-    UseFirstChannel,
 }
 
 /// <summary>Configuration of the module; the pass-through stand-in has nothing to configure.</summary>

@@ -31,10 +31,7 @@ internal static class Missing
 
 public enum TMessageType
 {
-    MessageCommandFlush = 0,
     MessageNotifyBeginStreaming = 0x10000000,
-    MessageNotifyEndStreaming = 0x10000001,
-    MessageNotifyEndOfStream = 0x10000002,
     MessageNotifyStartOfStream = 0x10000003,
 }
 
@@ -46,16 +43,13 @@ public enum ProcessOutputFlags
 
 public struct OutputStreamInfo
 {
-    public int Flags;
     public int Size;
-    public int Alignment;
 }
 
 public struct OutputDataBuffer
 {
     public int StreamID;
     public IMFSample? Sample;
-    public int Status;
 }
 
 public class IMFAttributes(IntPtr nativePtr) : ComObject(nativePtr)
