@@ -244,13 +244,13 @@ public sealed class CallServer : IAsyncDisposable
     private static T Read<T>(byte[] payload)
         => JsonSerializer.Deserialize<T>(payload, CallProtocol.Json) ?? throw new InvalidDataException(typeof(T).Name);
 
-    public async ValueTask DisposeAsync()
+    public ValueTask DisposeAsync()
     {
         _cts.Cancel();
         _listener.Stop();
         _udp.Dispose();
         lock (_connections)
             foreach (var tcp in _connections) tcp.Dispose();
-        await Task.Yield();
+        return ValueTask.CompletedTask;
     }
 }

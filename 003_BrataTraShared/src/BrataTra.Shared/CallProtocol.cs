@@ -62,7 +62,7 @@ public record AudioRouteRequest(int UserId, AudioRoute Route, long Generation);
 /// </summary>
 public static class TcpFraming
 {
-    public const int HeaderBytes = 5;
+    private const int HeaderBytes = 5;
 
     public static byte[] BuildFrame(CallMsg msg, ReadOnlySpan<byte> payload)
     {
