@@ -177,6 +177,23 @@ public class PlayoutTests
     }
 
     [Fact]
+    public void A_talkspurt_start_resets_the_decoder_once_not_again_on_the_next_frame()
+    {
+        using var buffer = Buffer(new TestClock());
+        var tone = new ToneEncoder();
+        var packets = Enumerable.Range(0, 4).Select(_ => tone.Next()).ToArray();
+        for (var seq = 0u; seq < 4; seq++)
+            buffer.PushAt(seq, seq * 960, seq == 0 ? AudioPacketFlags.TalkspurtStart : AudioPacketFlags.None, packets[seq], 0);
+
+        var output = ReadFrames(buffer, 4);
+
+        using var reference = new ConcentusFrameDecoder();
+        var expected = new float[4 * 960];
+        for (var frame = 0; frame < 4; frame++) reference.Decode(packets[frame], expected.AsSpan(frame * 960, 960), 960, false);
+        Assert.Equal(expected, output);
+    }
+
+    [Fact]
     public void Sequence_and_timestamp_wrap_at_32_bits()
     {
         using var buffer = Buffer(new TestClock());

@@ -12,7 +12,7 @@ public class ProtocolTests
     }
 
     [Fact]
-    public async Task Frames_read_back_in_order_and_a_truncated_one_is_refused()
+    public async Task Frames_read_back_in_order_and_truncated_or_oversized_ones_are_refused()
     {
         var stream = new MemoryStream();
         stream.Write(TcpFraming.BuildJsonFrame(CallMsg.Hello, new HelloMsg("call", "token", 7, "Ann", 3)));
@@ -29,6 +29,8 @@ public class ProtocolTests
 
         var truncated = TcpFraming.BuildFrame(CallMsg.VideoFrame, new byte[10])[..8];
         await Assert.ThrowsAsync<EndOfStreamException>(() => TcpFraming.ReadFrameAsync(new MemoryStream(truncated), default));
+        byte[] oversized = [(byte)CallMsg.VideoFrame, 0xFF, 0xFF, 0xFF, 0x7F];
+        await Assert.ThrowsAsync<InvalidDataException>(() => TcpFraming.ReadFrameAsync(new MemoryStream(oversized), default));
     }
 
     [Fact]

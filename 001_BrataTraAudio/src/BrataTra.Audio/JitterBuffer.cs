@@ -432,7 +432,7 @@ public sealed class PeerJitterBuffer : IAdaptivePlayoutSource, ISampleProvider, 
                 _normalDecodedFrames++;
                 _stableFrames++;
                 MaybeShrinkTargetLocked(talkspurt);
-                var reset = talkspurt || ConsumeDecoderResetLocked();
+                var reset = ConsumeDecoderResetLocked() || talkspurt;
                 return new RenderAction(RenderActionKind.Normal, length, reset);
             }
 

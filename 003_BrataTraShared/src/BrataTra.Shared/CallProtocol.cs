@@ -63,6 +63,7 @@ public record AudioRouteRequest(int UserId, AudioRoute Route, long Generation);
 public static class TcpFraming
 {
     private const int HeaderBytes = 5;
+    private const int MaxPayloadBytes = 32 * 1024 * 1024; // above a raw 4K BGRA screen frame
 
     public static byte[] BuildFrame(CallMsg msg, ReadOnlySpan<byte> payload)
     {
@@ -83,7 +84,7 @@ public static class TcpFraming
         if (await stream.ReadAtLeastAsync(header, HeaderBytes, throwOnEndOfStream: false, ct).ConfigureAwait(false) < HeaderBytes)
             return null;
         var length = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(1));
-        if (length < 0) throw new InvalidDataException($"Negative frame length {length}.");
+        if (length is < 0 or > MaxPayloadBytes) throw new InvalidDataException($"Frame length {length} is out of range.");
         var payload = new byte[length];
         await stream.ReadExactlyAsync(payload, ct).ConfigureAwait(false);
         return ((CallMsg)header[0], payload);
