@@ -46,15 +46,15 @@ public sealed class AdaptiveDriftSampleProvider : ISampleProvider
             throw new ArgumentOutOfRangeException(nameof(offset));
         if (count == 0) return 0;
 
-        int zeroFrameSamples = Math.Max(1, WaveFormat.SampleRate / 50);
-        _source.SetOutputLeadFrames(Math.Max(1, (count + zeroFrameSamples - 1) / zeroFrameSamples));
+        int frameSamples = Math.Max(1, WaveFormat.SampleRate / 50);
+        _source.SetOutputLeadFrames(Math.Max(1, (count + frameSamples - 1) / frameSamples));
 
         var snapshot = _source.GetSnapshot();
         UpdateRate(snapshot);
 
         for (int i = 0; i < count; i++)
         {
-            EnsureSamples(2, zeroFrameSamples);
+            EnsureSamples(2, frameSamples);
             float left = _ring[_head];
             float right = _ring[(_head + 1) % _ring.Length];
             buffer[offset + i] = left + (right - left) * (float)_phase;
@@ -73,9 +73,9 @@ public sealed class AdaptiveDriftSampleProvider : ISampleProvider
 
     private void UpdateRate(in JitterBufferSnapshot snapshot)
     {
-        double zeroFrameMs = 1000.0 * Math.Max(1, WaveFormat.SampleRate / 50) /
+        double frameMs = 1000.0 * Math.Max(1, WaveFormat.SampleRate / 50) /
             WaveFormat.SampleRate;
-        int excess = (int)Math.Round(Math.Max(0, snapshot.BufferedMs) / zeroFrameMs) -
+        int excess = (int)Math.Round(Math.Max(0, snapshot.BufferedMs) / frameMs) -
             snapshot.TargetFrames;
 
         double target = excess >= 2

@@ -83,8 +83,8 @@ public sealed class H264Decoder : IDisposable
                 if (!_outputReady) { TrySetOutputNv12(); }
                 int bufSize = Math.Max(_mft.GetOutputStreamInfo(0).Size, _outWidth * _outHeight * 3 / 2 + 256);
                 using var outSample = MediaFactory.MFCreateSample();
-                using var outBuf2 = MediaFactory.MFCreateMemoryBuffer(bufSize);
-                outSample.AddBuffer(outBuf2);
+                using var outBuf = MediaFactory.MFCreateMemoryBuffer(bufSize);
+                outSample.AddBuffer(outBuf);
 
                 var db = new OutputDataBuffer { StreamID = 0, Sample = outSample };
                 var r = _mft.ProcessOutput(ProcessOutputFlags.None, 1, ref db, out var status);
@@ -95,9 +95,9 @@ public sealed class H264Decoder : IDisposable
                 int w = Math.Min(displayW, _outWidth);
                 int h = Math.Min(displayH, _outHeight);
                 byte[] bgra = new byte[w * h * 4];
-                outBuf2.Lock(out var ptr, out int maxLen, out _);
+                outBuf.Lock(out var ptr, out int maxLen, out _);
                 ColorConvert.Nv12ToBgra((byte*)ptr, _outStride, _outHeight, w, h, bgra);
-                outBuf2.Unlock();
+                outBuf.Unlock();
                 decodedW = w; decodedH = h;
                 result = bgra;
             }
