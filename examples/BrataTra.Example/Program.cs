@@ -75,8 +75,8 @@ async Task SpeakAsync()
                 sum += input[i] * input[i];
             }
             metricsA.RecordCapturedFrame(MathF.Sqrt(sum / FrameSamples), peak, 0);
-            voiceProcessing.ProcessCapture(input.AsSpan(0, 480), processed.AsSpan(0, 480), 40);
-            voiceProcessing.ProcessCapture(input.AsSpan(480), processed.AsSpan(480), 40);
+            voiceProcessing.ProcessCapture(input.AsSpan(0, VoiceProcessingFormat.FrameSamples), processed.AsSpan(0, VoiceProcessingFormat.FrameSamples), 40);
+            voiceProcessing.ProcessCapture(input.AsSpan(VoiceProcessingFormat.FrameSamples), processed.AsSpan(VoiceProcessingFormat.FrameSamples), 40);
             var length = encoder.Encode(processed, FrameSamples, opus, opus.Length);
             if (a.SendAudio(opus.AsSpan(0, length), timeline.AdvanceFrame(FrameSamples), FrameSamples, WireFlags.None))
                 metricsA.RecordEncodedPacket(length);

@@ -228,8 +228,8 @@ public sealed class WebRtcApmBackend : IVoiceProcessingBackend
     }
 
     private static void ValidateFrame<T>(ReadOnlySpan<T> frame, string parameterName) {
-        if (frame.Length != 480) {
-            throw new ArgumentException($"A 10 ms mono frame must contain exactly {480} samples.", parameterName);
+        if (frame.Length != VoiceProcessingFormat.FrameSamples) {
+            throw new ArgumentException($"A 10 ms mono frame must contain exactly {VoiceProcessingFormat.FrameSamples} samples.", parameterName);
         }
     }
 
@@ -363,12 +363,12 @@ internal sealed class SoundFlowWebRtcApmNativeSession : IWebRtcApmNativeSession
             config.SetGainController2(false);
             config.SetHighPassFilter(options.HighPassFilter);
             config.SetPreAmplifier(false, 1f);
-            config.SetPipeline(48_000, false, false, SoundFlow.Extensions.WebRtc.Apm.DownmixMethod.AverageChannels);
+            config.SetPipeline(VoiceProcessingFormat.SampleRate, false, false, SoundFlow.Extensions.WebRtc.Apm.DownmixMethod.AverageChannels);
             var configResult = _module.ApplyConfig(config);
             if (configResult != SoundFlow.Extensions.WebRtc.Apm.ApmError.NoError) {
                 throw new ApmBackendUnavailableException($"Failed to apply WebRTC APM config: {configResult}.");
             }
-            _streamConfig = SoundFlow.Extensions.WebRtc.Apm.NativeMethods.StreamConfigCreate(48_000, (UIntPtr)VoiceProcessingFormat.Channels);
+            _streamConfig = SoundFlow.Extensions.WebRtc.Apm.NativeMethods.StreamConfigCreate(VoiceProcessingFormat.SampleRate, (UIntPtr)VoiceProcessingFormat.Channels);
             if (_streamConfig == IntPtr.Zero) {
                 throw new ApmBackendUnavailableException("Failed to create the WebRTC APM stream config.");
             }
@@ -376,7 +376,7 @@ internal sealed class SoundFlowWebRtcApmNativeSession : IWebRtcApmNativeSession
             if (initializeResult != SoundFlow.Extensions.WebRtc.Apm.ApmError.NoError) {
                 throw new ApmBackendUnavailableException($"Failed to initialize WebRTC APM: {initializeResult}.");
             }
-            int nativeFrameSize = checked((int)SoundFlow.Extensions.WebRtc.Apm.NativeMethods.GetFrameSize(48_000));
+            int nativeFrameSize = checked((int)SoundFlow.Extensions.WebRtc.Apm.NativeMethods.GetFrameSize(VoiceProcessingFormat.SampleRate));
             if (nativeFrameSize != VoiceProcessingFormat.FrameSamples) {
                 throw new ApmBackendUnavailableException($"WebRTC APM reported {nativeFrameSize} samples per frame; expected {VoiceProcessingFormat.FrameSamples}.");
             }

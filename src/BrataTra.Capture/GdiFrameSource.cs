@@ -35,7 +35,7 @@ public sealed class GdiFrameSource : IFrameSource
             {
                 IntPtr hdc = g.GetHdc();
                 bool ok;
-                try { ok = Win32.PrintWindow(_source.Hwnd, hdc, 0x00000002); }
+                try { ok = Win32.PrintWindow(_source.Hwnd, hdc, Win32.PW_RENDERFULLCONTENT); }
                 finally { g.ReleaseHdc(hdc); }
                 if (!ok) g.CopyFromScreen(b.Left, b.Top, 0, 0, new Size(w, h));
             }

@@ -88,8 +88,8 @@ public sealed class H264Decoder : IDisposable
 
                 var db = new OutputDataBuffer { StreamID = 0, Sample = outSample };
                 var r = _mft.ProcessOutput(ProcessOutputFlags.None, 1, ref db, out var status);
-                if (r.Code == unchecked((int)0xC00D6D72)) /*MF_E_TRANSFORM_NEED_MORE_INPUT*/ break;
-                if (r.Code == unchecked((int)0xC00D6D61)) { _outputReady = false; TrySetOutputNv12(); continue; }
+                if (r.Code == Mf.NeedMoreInput) break;
+                if (r.Code == Mf.StreamChange) { _outputReady = false; TrySetOutputNv12(); continue; }
                 r.CheckError();
 
                 int w = Math.Min(displayW, _outWidth);

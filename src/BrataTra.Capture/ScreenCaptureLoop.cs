@@ -171,7 +171,7 @@ public sealed class ScreenCaptureLoop : IDisposable
         AdaptBitrate();
         byte[]? payload = _encoder.Encode(frame.Buffer, frame.Width, frame.Height, out bool keyframe);
         if (payload != null && payload.Length > 0)
-            _onFrame(w, h, frameId, VideoCodec.H264, (byte)(keyframe ? 1 : 0), payload);
+            _onFrame(w, h, frameId, VideoCodec.H264, keyframe ? VideoCodec.FlagKeyframe : (byte)0, payload);
         return true;
     }
 

@@ -27,7 +27,7 @@ public readonly record struct AudioPacket(
     public const ushort DefaultOpusFrameSamples48k = 960;
 
     public AudioPacket(int senderId, uint sequence, uint timestamp48k, AudioPacketFlags flags, byte[] opus)
-        : this(senderId, sequence, timestamp48k, 960, flags, opus)
+        : this(senderId, sequence, timestamp48k, DefaultOpusFrameSamples48k, flags, opus)
     {
     }
 }

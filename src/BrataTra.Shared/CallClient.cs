@@ -264,7 +264,7 @@ public sealed class CallClient : IAsyncDisposable
     }
 
     // ── Видеокадр демонстрации экрана, через TCP-очередь ──
-    public void SendVideoFrame(int width, int height, long frameId, byte[] data, byte codec = 0, byte flags = 0)
+    public void SendVideoFrame(int width, int height, long frameId, byte[] data, byte codec = VideoCodec.Jpeg, byte flags = 0)
     {
         _outbox.Writer.TryWrite(TcpFraming.BuildFrame(CallMsg.VideoFrame,
             new VideoFrame(UserId, width, height, frameId, codec, flags, data).ToPayload()));
