@@ -368,7 +368,7 @@ internal sealed class SoundFlowWebRtcApmNativeSession : IWebRtcApmNativeSession
             if (configResult != SoundFlow.Extensions.WebRtc.Apm.ApmError.NoError) {
                 throw new ApmBackendUnavailableException($"Failed to apply WebRTC APM config: {configResult}.");
             }
-            _streamConfig = SoundFlow.Extensions.WebRtc.Apm.NativeMethods.StreamConfigCreate(VoiceProcessingFormat.SampleRate, (UIntPtr)VoiceProcessingFormat.Channels);
+            _streamConfig = SoundFlow.Extensions.WebRtc.Apm.NativeMethods.StreamConfigCreate(VoiceProcessingFormat.SampleRate, VoiceProcessingFormat.Channels);
             if (_streamConfig == IntPtr.Zero) {
                 throw new ApmBackendUnavailableException("Failed to create the WebRTC APM stream config.");
             }

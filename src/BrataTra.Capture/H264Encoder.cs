@@ -218,8 +218,7 @@ public sealed class H264Encoder : IDisposable
             }
 
             long durationTicks = 10_000_000L / _fps;
-            var input = Mf.CreateSample(_nv12, nv12Size, _frameIndex * durationTicks, durationTicks);
-            using (input)
+            using (var input = Mf.CreateSample(_nv12, nv12Size, _frameIndex * durationTicks, durationTicks))
             {
                 _frameIndex++;
                 _mft.ProcessInput(0, input, 0);
@@ -244,7 +243,7 @@ public sealed class H264Encoder : IDisposable
         using (outBuffer)
         {
             var r = _mft.ProcessOutput(Vortice.MediaFoundation.ProcessOutputFlags.None, 1, ref outData, out _);
-            if ((int)r.Code == Mf.NeedMoreInput) return null;
+            if (r.Code == Mf.NeedMoreInput) return null;
             r.CheckError();
 
             try

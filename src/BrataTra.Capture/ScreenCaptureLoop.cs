@@ -39,8 +39,7 @@ public sealed class ScreenCaptureLoop : IDisposable
     private static bool ProbeH264()
     {
         bool Probe() { var e = H264Encoder.TryCreate(640, 360, 30, 1_000_000); e?.Dispose(); return e != null; }
-        var result = s_h264Available ??= Probe();
-        return result;
+        return s_h264Available ??= Probe();
     }
 
     public ScreenCaptureLoop(CaptureSource source, int fps, int maxHeight,

@@ -51,8 +51,7 @@ public sealed class WgcFrameSource : IFrameSource
     {
         _source = source;
 
-        var flags = DeviceCreationFlags.BgraSupport;
-        D3D11.D3D11CreateDevice(null, DriverType.Hardware, flags, null, out _device).CheckError();
+        D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport, null, out _device).CheckError();
         _context = _device!.ImmediateContext;
 
         using (var dxgi = _device.QueryInterface<IDXGIDevice>())

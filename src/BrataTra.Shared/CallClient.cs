@@ -189,8 +189,7 @@ public sealed class CallClient : IAsyncDisposable
     // ── Аудио идёт по UDP или TCP в зависимости от текущего маршрута ──
     public bool SendAudio(ReadOnlySpan<byte> opus)
     {
-        var timestamp = _nextAudioTimestamp48k;
-        return SendAudio(opus, timestamp, AudioPacket.DefaultOpusFrameSamples48k, AudioPacketFlags.None);
+        return SendAudio(opus, _nextAudioTimestamp48k, AudioPacket.DefaultOpusFrameSamples48k, AudioPacketFlags.None);
     }
 
     public bool SendAudio(ReadOnlySpan<byte> opus, uint timestamp48k, AudioPacketFlags flags)
