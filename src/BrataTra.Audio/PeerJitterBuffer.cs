@@ -25,6 +25,7 @@ public sealed class PeerJitterBuffer : IAdaptivePlayoutSource, ISampleProvider, 
     private readonly byte[] _slotPayload;              // capacity * MaxPacketBytes, preallocated
     private readonly byte[] _encodedScratch;           // MaxPacketBytes, decoder-lock only
     private readonly float[] _pcmFrame;                // one 20 ms frame, consumed across reads
+    private readonly object _readSync = new();         // _pcmOffset and _pcmFrame: a Read against Reset
     private readonly object _sync = new();
     private readonly object _decoderSync = new();
 
@@ -251,15 +252,18 @@ public sealed class PeerJitterBuffer : IAdaptivePlayoutSource, ISampleProvider, 
         }
 
         var produced = 0;
-        while (produced < count)
+        lock (_readSync)
         {
-            if (_pcmOffset >= _options.FrameSamples) _pcmOffset = 0;
-            if (_pcmOffset == 0) RenderNextFrame();
+            while (produced < count)
+            {
+                if (_pcmOffset >= _options.FrameSamples) _pcmOffset = 0;
+                if (_pcmOffset == 0) RenderNextFrame();
 
-            var chunk = Math.Min(count - produced, _options.FrameSamples - _pcmOffset);
-            _pcmFrame.AsSpan(_pcmOffset, chunk).CopyTo(buffer.AsSpan(offset + produced, chunk));
-            _pcmOffset += chunk;
-            produced += chunk;
+                var chunk = Math.Min(count - produced, _options.FrameSamples - _pcmOffset);
+                _pcmFrame.AsSpan(_pcmOffset, chunk).CopyTo(buffer.AsSpan(offset + produced, chunk));
+                _pcmOffset += chunk;
+                produced += chunk;
+            }
         }
 
         return count;
@@ -308,6 +312,7 @@ public sealed class PeerJitterBuffer : IAdaptivePlayoutSource, ISampleProvider, 
     /// <inheritdoc />
     public void Reset()
     {
+        lock (_readSync)
         lock (_sync)
         {
             ClearSlotsLocked();

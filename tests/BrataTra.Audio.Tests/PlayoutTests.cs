@@ -139,6 +139,42 @@ public class PlayoutTests
         Assert.Equal(2, snapshot.TooFarPackets);
     }
 
+    /// <summary>Holds its first decode until the test releases it.</summary>
+    private sealed class HeldDecoder(ManualResetEventSlim entered, ManualResetEventSlim release) : IOpusFrameDecoder
+    {
+        private readonly ConcentusFrameDecoder _decoder = new();
+
+        public int Decode(ReadOnlySpan<byte> packet, Span<float> pcm, int frameSamples, bool decodeFec)
+        {
+            entered.Set();
+            release.Wait();
+            return _decoder.Decode(packet, pcm, frameSamples, decodeFec);
+        }
+
+        public void ResetState() => _decoder.ResetState();
+        public void Dispose() => _decoder.Dispose();
+    }
+
+    [Fact]
+    public void A_reset_during_a_read_leaves_no_frame_of_the_old_stream()
+    {
+        using var entered = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        using var buffer = new PeerJitterBuffer(new HeldDecoder(entered, release), Options, new TestClock());
+        PushRun(buffer, new ToneEncoder(), 0, 10);
+
+        var reading = Task.Run(() => buffer.Read(new float[480], 0, 480));
+        entered.Wait();
+        var resetting = Task.Run(buffer.Reset);
+        Thread.Sleep(100);
+        release.Set();
+        Task.WaitAll(reading, resetting);
+
+        var next = new float[480];
+        Assert.Equal(480, buffer.Read(next, 0, 480));
+        Assert.All(next, sample => Assert.Equal(0f, sample));
+    }
+
     [Fact]
     public void Reordered_arrivals_play_in_sequence_order()
     {
