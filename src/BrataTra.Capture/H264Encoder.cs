@@ -124,46 +124,54 @@ public sealed class H264Encoder : IDisposable
 
         _mft = Mf.CreateTransform(Mf.ClsidH264Encoder);
 
-        // Low latency: без look-ahead и иерархии B-кадров энкодер обязан выдавать
-        // сэмпл на каждый входной — никакого буферизованного хвоста в конце потока.
-        try { using (var attrs = _mft.Attributes) attrs?.Set(Mf.LowLatency, 1u); } catch { }
-
-        using (var outType = Vortice.MediaFoundation.MediaFactory.MFCreateMediaType())
-        {
-            outType.Set(Mf.MajorType, Mf.TypeVideo);
-            outType.Set(Mf.Subtype, Mf.FormatH264);
-            outType.Set(Mf.AvgBitrate, (uint)bitrate);
-            outType.Set(Mf.FrameSize, Mf.Pack(Width, Height));
-            outType.Set(Mf.FrameRate, Mf.Pack(fps, 1));
-            outType.Set(Mf.PixelAspect, Mf.Pack(1, 1));
-            outType.Set(Mf.InterlaceMode, 2u); // progressive
-            outType.Set(Mf.Mpeg2Profile, 77u); // Main profile
-            _mft.SetOutputType(0, outType, 0);
-        }
-        using (var inType = Vortice.MediaFoundation.MediaFactory.MFCreateMediaType())
-        {
-            inType.Set(Mf.MajorType, Mf.TypeVideo);
-            inType.Set(Mf.Subtype, Mf.FormatNv12);
-            inType.Set(Mf.FrameSize, Mf.Pack(Width, Height));
-            inType.Set(Mf.FrameRate, Mf.Pack(fps, 1));
-            inType.Set(Mf.InterlaceMode, 2u);
-            _mft.SetInputType(0, inType, 0);
-        }
-
-        // ICodecAPI не входит в поставку Vortice.MediaFoundation — достаём объект MFT
-        // под системным интерфейсом напрямую, сигнатуру написали сами.
         try
         {
-            _codecApi = (ICodecAPI?)Marshal.GetTypedObjectForIUnknown(_mft.NativePointer, typeof(ICodecAPI));
-            // Ключевой кадр раз в 2 секунды (GOP = fps×2 кадров).
-            var gop = Mf.AVEncMPVGOPSize;
-            object gopVal = (uint)(fps * 2);
-            _codecApi!.SetValue(ref gop, ref gopVal);
-        }
-        catch { _codecApi = null; }
+            // Low latency: без look-ahead и иерархии B-кадров энкодер обязан выдавать
+            // сэмпл на каждый входной — никакого буферизованного хвоста в конце потока.
+            try { using (var attrs = _mft.Attributes) attrs?.Set(Mf.LowLatency, 1u); } catch { }
 
-        _mft.ProcessMessage(Vortice.MediaFoundation.TMessageType.MessageNotifyBeginStreaming, UIntPtr.Zero);
-        _mft.ProcessMessage(Vortice.MediaFoundation.TMessageType.MessageNotifyStartOfStream, UIntPtr.Zero);
+            using (var outType = Vortice.MediaFoundation.MediaFactory.MFCreateMediaType())
+            {
+                outType.Set(Mf.MajorType, Mf.TypeVideo);
+                outType.Set(Mf.Subtype, Mf.FormatH264);
+                outType.Set(Mf.AvgBitrate, (uint)bitrate);
+                outType.Set(Mf.FrameSize, Mf.Pack(Width, Height));
+                outType.Set(Mf.FrameRate, Mf.Pack(fps, 1));
+                outType.Set(Mf.PixelAspect, Mf.Pack(1, 1));
+                outType.Set(Mf.InterlaceMode, 2u); // progressive
+                outType.Set(Mf.Mpeg2Profile, 77u); // Main profile
+                _mft.SetOutputType(0, outType, 0);
+            }
+            using (var inType = Vortice.MediaFoundation.MediaFactory.MFCreateMediaType())
+            {
+                inType.Set(Mf.MajorType, Mf.TypeVideo);
+                inType.Set(Mf.Subtype, Mf.FormatNv12);
+                inType.Set(Mf.FrameSize, Mf.Pack(Width, Height));
+                inType.Set(Mf.FrameRate, Mf.Pack(fps, 1));
+                inType.Set(Mf.InterlaceMode, 2u);
+                _mft.SetInputType(0, inType, 0);
+            }
+
+            // ICodecAPI не входит в поставку Vortice.MediaFoundation — достаём объект MFT
+            // под системным интерфейсом напрямую, сигнатуру написали сами.
+            try
+            {
+                _codecApi = (ICodecAPI?)Marshal.GetTypedObjectForIUnknown(_mft.NativePointer, typeof(ICodecAPI));
+                // Ключевой кадр раз в 2 секунды (GOP = fps×2 кадров).
+                var gop = Mf.AVEncMPVGOPSize;
+                object gopVal = (uint)(fps * 2);
+                _codecApi!.SetValue(ref gop, ref gopVal);
+            }
+            catch { _codecApi = null; }
+
+            _mft.ProcessMessage(Vortice.MediaFoundation.TMessageType.MessageNotifyBeginStreaming, UIntPtr.Zero);
+            _mft.ProcessMessage(Vortice.MediaFoundation.TMessageType.MessageNotifyStartOfStream, UIntPtr.Zero);
+        }
+        catch
+        {
+            _mft.Dispose(); // a transform that could not be set up is released, not left to leak
+            throw;
+        }
     }
 
     /// <summary>Вставит ключевой кадр на следующем цикле энкодера.</summary>

@@ -26,6 +26,7 @@ public sealed class ScreenCaptureLoop : IDisposable
     private RawFrame? _pending;
     private long _nextFrameId;
     private int _quality = 70;
+    private readonly object _qualityLock = new(); // JPEG workers adapt _quality concurrently
     private readonly int _targetFrameBytes;
     private readonly bool _useH264;
     private H264Encoder? _encoder;
@@ -219,8 +220,11 @@ public sealed class ScreenCaptureLoop : IDisposable
 
     private void AdaptQuality(int bytes)
     {
-        if (bytes > _targetFrameBytes && _quality > 45) _quality -= 5;
-        else if (bytes < _targetFrameBytes * 6 / 10 && _quality < 85) _quality += 5;
+        lock (_qualityLock)
+        {
+            if (bytes > _targetFrameBytes && _quality > 45) _quality -= 5;
+            else if (bytes < _targetFrameBytes * 6 / 10 && _quality < 85) _quality += 5;
+        }
     }
 
     private RawFrame Rent(int w, int h)

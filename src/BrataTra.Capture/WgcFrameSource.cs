@@ -69,7 +69,7 @@ public sealed class WgcFrameSource : IFrameSource
         _item = GraphicsCaptureItem.FromAbi(abi);
         Marshal.Release(abi);
 
-        _item.Closed += (_, _) => _alive = false;
+        _item.Closed += OnItemClosed;
 
         _poolSize = _item.Size;
         _framePool = Direct3D11CaptureFramePool.CreateFreeThreaded(
@@ -85,6 +85,8 @@ public sealed class WgcFrameSource : IFrameSource
         _session.StartCapture();
     }
 
+    void OnItemClosed(GraphicsCaptureItem sender, object args) => _alive = false;
+
     /// <summary>
     /// Берёт последний кадр из пула.
     /// </summary>
@@ -94,6 +96,7 @@ public sealed class WgcFrameSource : IFrameSource
         if (!_alive) return null;
         lock (_lock)
         {
+            if (!_alive) return null; // Dispose ran while this call waited for the lock
             // Выгребаем все накопившиеся кадры — берём самый свежий.
             Direct3D11CaptureFrame? frame = null;
             while (_framePool.TryGetNextFrame() is { } f)
@@ -174,6 +177,8 @@ public sealed class WgcFrameSource : IFrameSource
         {
             try { _session.Dispose(); } catch { }
             try { _framePool.Dispose(); } catch { }
+            try { _winrtDevice.Dispose(); } catch { }
+            try { _item.Closed -= OnItemClosed; } catch { } // the handler holds this source, and so the item, alive
             _staging?.Dispose();
             _context?.Dispose();
             _device?.Dispose();

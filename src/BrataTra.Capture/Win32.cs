@@ -74,7 +74,7 @@ public static class Win32
     [DllImport("user32.dll")] public static extern bool PostThreadMessageW(uint threadId, uint msg, IntPtr wParam, IntPtr lParam);
     [DllImport("user32.dll")] public static extern UIntPtr SetTimer(IntPtr hwnd, UIntPtr id, uint elapseMs, IntPtr cb);
     [DllImport("user32.dll")] public static extern bool KillTimer(IntPtr hwnd, UIntPtr id);
-    [DllImport("kernel32.dll")] public static extern IntPtr GetModuleHandleW(string name);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] public static extern IntPtr GetModuleHandleW(string name);
     [DllImport("kernel32.dll")] public static extern uint GetCurrentThreadId();
 
     public static RECT GetExtendedBounds(IntPtr hwnd)
