@@ -156,7 +156,7 @@ public class PlayoutTests
     }
 
     [Fact]
-    public void A_reset_during_a_read_leaves_no_frame_of_the_old_stream()
+    public async Task A_reset_during_a_read_leaves_no_frame_of_the_old_stream()
     {
         using var entered = new ManualResetEventSlim();
         using var release = new ManualResetEventSlim();
@@ -166,9 +166,9 @@ public class PlayoutTests
         var reading = Task.Run(() => buffer.Read(new float[480], 0, 480));
         entered.Wait();
         var resetting = Task.Run(buffer.Reset);
-        Thread.Sleep(100);
+        await Task.Delay(100);
         release.Set();
-        Task.WaitAll(reading, resetting);
+        await Task.WhenAll(reading, resetting);
 
         var next = new float[480];
         Assert.Equal(480, buffer.Read(next, 0, 480));
